@@ -720,10 +720,10 @@ public class StructuredIlluminator
 
     private static Image<Gray, float> PreprocessImage(Image<Gray, float> image)
     {
-        // Blurs the argument in place before copying, so the caller's image is altered. Here the
-        // callers pass fresh Convert results.
-        CvInvoke.GaussianBlur(image, image, new Size(3, 3), 0, 0, BorderType.Reflect101);
-        return image.Convert<Gray, float>();
+        // Blurs a copy, so the caller's image is left as it was.
+        Image<Gray, float> copy = image.Convert<Gray, float>();
+        CvInvoke.GaussianBlur(copy, copy, new Size(3, 3), 0, 0, BorderType.Reflect101);
+        return copy;
     }
 
     public static Image<Gray, byte> RunSimCalculation_ViewFast(
@@ -945,9 +945,10 @@ public class StructuredIlluminator
             {
                 for (int x = 0; x < out8.Width; x++)
                 {
-                    // Subtracting the low-pass removes shading. In 8 bits the negative half of the
-                    // residual is clipped to 0, whereas the float path keeps the signed result.
-                    int v = den[y, x, 0] - low[y, x, 0];
+                    // Subtracting the low-pass removes shading. In 8 bits the signed residual is kept
+                    // around mid-grey (128); the demodulation uses only differences between phases,
+                    // so the offset drops out, as in the signed float path.
+                    int v = den[y, x, 0] - low[y, x, 0] + 128;
                     if (v < 0) v = 0;
                     if (v > 255) v = 255;
                     dst[y, x, 0] = (byte)v;
@@ -1409,9 +1410,9 @@ public class StructuredIlluminator
             double amount = p.FinalDenoiseDetailAmount;
             if (double.IsNaN(amount) || double.IsInfinity(amount)) amount = 0.12;
             if (amount < 0.0) amount = 0.0;
-            // Detail restore is limited to 0..0.2 with a fixed sigma of 0.65.
+            // Detail restore is limited to 0..0.2, with sigma FinalDenoiseDetailSigma.
             if (amount > 0.2) amount = 0.2;
-            UnsharpMask8UInPlace(img, 0.65, amount);
+            UnsharpMask8UInPlace(img, p.FinalDenoiseDetailSigma, amount);
         }
     }
 
@@ -1652,7 +1653,7 @@ public class StructuredIlluminator
             using (Image<Gray, float> b = (p2 + p3).Mul(0.5))
             using (Image<Gray, float> g = (p1 - b).Mul(2.0f / 3.0f))
             using (Image<Gray, float> r = (p3 - p2).Mul((float)(1.0 / Math.Sqrt(3.0))))
-            using (Image<Gray, float> wide = (p1 + p2 + p3).Mul(1.0f / 3.0f))
+            using (Image<Gray, float> wide = (I1 + I2 + I3).Mul(1.0f / 3.0f))
             {
                 Image<Gray, float> smoothG = null;
                 Image<Gray, float> smoothR = null;
@@ -2370,11 +2371,9 @@ public class StructuredIlluminator
 
         using (Image<Gray, float> tmp = img.Clone())
         {
-            // Clamps to 0..255 before conversion. The 0.5 is added in float before converting to 8
-            // bits.
+            // Clamps to 0..255 before conversion; the conversion to 8 bits rounds to nearest.
             CvInvoke.Max(tmp, new ScalarArray(0.0), tmp);
             CvInvoke.Min(tmp, new ScalarArray(255.0), tmp);
-            CvInvoke.Add(tmp, new ScalarArray(0.5), tmp);
 
             Image<Gray, byte> outImg = new Image<Gray, byte>(img.Size);
             tmp.Mat.ConvertTo(outImg.Mat, DepthType.Cv8U);
