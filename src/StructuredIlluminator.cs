@@ -158,8 +158,8 @@ public class StructuredIlluminator
         public double EntranceResizeScale = 1.0;
         public Inter EntranceResizeInterpolation = Inter.Area;
 
-        // If true, upscale final byte image back to original size.
-        // Usually false: output stays at entrance resolution, avoiding slow final resize.
+        // If false, the final byte image is resized back to the input size.
+        // If true, output stays at entrance resolution, avoiding the final resize.
         public bool OutputAtEntranceResolution = false;
 
         public bool AutoSharpenOnResize = true;
@@ -439,11 +439,34 @@ public class StructuredIlluminator
             SimProcessingParameters p1par = PrepareScaledParameters(p, p1);
             ApplyOpenCvThreading(p1par);
 
+            // Input NLM writes into the frames it is handed, so without entrance resize it works
+            // on copies and the caller's frames stay as they were.
+            if (p1par.EnableInputFastNlMeans && !upscaled)
+            {
+                p1 = wide1 = img1.Clone();
+                p2 = wide2 = img2.Clone();
+                p3 = wide3 = img3.Clone();
+            }
+            ApplyOptionalInputNlm_ByteFast(ref p1, ref p2, ref p3, p1par);
+
             using (Image<Gray, byte> byteResult = Demodulate3Phase_ByteFast(p1, p2, p3, p1par))
             {
                 // In the byte path EV and gamma act before normalization, which restretches the
                 // result.
                 ApplyDisplayEVGamma8UInPlace(byteResult, p1par.DisplayEV, p1par.DisplayGamma);
+
+                if (!p1par.OutputAtEntranceResolution && upscaled)
+                {
+                    using (Image<Gray, byte> restored = ResizeByte(byteResult, originalSize, Inter.Linear))
+                    {
+                        if (p1par.AutoSharpenOnResize)
+                            UnsharpMask8UInPlace(restored, p1par.ResizeSharpenSigma, p1par.ResizeSharpenAmount);
+
+                        if (p1par.NormalizeFastByteOutput)
+                            return NormalizeAndSmoothFastByteOutput(restored, p1par);
+                        return restored.Clone();
+                    }
+                }
 
                 if (p1par.NormalizeFastByteOutput)
                     return NormalizeAndSmoothFastByteOutput(byteResult, p1par);

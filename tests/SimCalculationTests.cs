@@ -79,9 +79,31 @@ public class SimCalculationTests
         p.EnableEntranceResize = true;
         p.EntranceResizeScale = 1.5;
 
+        Image<Gray, byte>[] b = Frames.ToByte(f);
+
         Assert.Equal(new Size(128, 64), StructuredIlluminator.RunSimCalculation(f, p).Size);
+        Assert.Equal(new Size(128, 64), StructuredIlluminator.RunSimCalculation(b, p).Size);
         p.OutputAtEntranceResolution = true;
         Assert.Equal(new Size(192, 96), StructuredIlluminator.RunSimCalculation(f, p).Size);
+        Assert.Equal(new Size(192, 96), StructuredIlluminator.RunSimCalculation(b, p).Size);
+    }
+
+    [Fact]
+    public void ByteInputNlmChangesTheResultAndLeavesTheCallersFrames()
+    {
+        Image<Gray, byte>[] b = Frames.ToByte(Frames.Draw((x, y, k) => 100.0 + 40.0 * Frames.Stripe(x, k, 12.0) + (x * 7 + y * 13) % 11));
+        byte[][,,] before = { (byte[,,])b[0].Data.Clone(), (byte[,,])b[1].Data.Clone(), (byte[,,])b[2].Data.Clone() };
+        StructuredIlluminator.SimProcessingParameters p = new StructuredIlluminator.SimProcessingParameters();
+        p.NormalizeFastByteOutput = false;
+
+        byte[,,] plain = StructuredIlluminator.RunSimCalculation(b, p).Data;
+        p.EnableInputFastNlMeans = true;
+        p.InputNlmH = 10.0f;
+        byte[,,] denoised = StructuredIlluminator.RunSimCalculation(b, p).Data;
+
+        Assert.NotEqual(plain, denoised);
+        for (int k = 0; k < 3; k++)
+            Assert.Equal(before[k], b[k].Data);
     }
 
     [Fact]
