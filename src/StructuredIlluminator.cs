@@ -653,7 +653,10 @@ public class StructuredIlluminator
 
             SimProcessingParameters p1par = PrepareScaledParameters(p, q1);
             ApplyOpenCvThreading(p1par);
-            using (Image<Gray, float> sim = CalculateStructuredLight_Blocking(q1.Convert<Gray, float>(), q2.Convert<Gray, float>(), q3.Convert<Gray, float>()))
+            using (Image<Gray, float> f1 = q1.Convert<Gray, float>())
+            using (Image<Gray, float> f2 = q2.Convert<Gray, float>())
+            using (Image<Gray, float> f3 = q3.Convert<Gray, float>())
+            using (Image<Gray, float> sim = CalculateStructuredLight_Blocking(f1, f2, f3))
             {
                 using (Image<Gray, float> disp = ApplyDisplayEVGamma(
                     sim,
@@ -731,7 +734,8 @@ public class StructuredIlluminator
         // The sum of the three squared pairwise differences equals 4.5 * B^2 for a 120 degree
         // stepped sinusoid. The square root is therefore about 2.12 * B, a larger scale than the
         // amplitude demodulations.
-        result = temp1 + temp2 + temp3;
+        CvInvoke.Add(temp1, temp2, result);
+        CvInvoke.Add(result, temp3, result);
 
         temp1.Dispose();
         temp2.Dispose();
@@ -763,11 +767,10 @@ public class StructuredIlluminator
             img1.Height != img2.Height || img1.Height != img3.Height)
             throw new ArgumentException("All input images must have the same size.");
 
-        Image<Gray, byte> byte1 = FloatToByte_ExactLegacy(img1);
-        Image<Gray, byte> byte2 = FloatToByte_ExactLegacy(img2);
-        Image<Gray, byte> byte3 = FloatToByte_ExactLegacy(img3);
-
-        return Demodulate3PhasePreview_Byte(byte1, byte2, byte3, displayEV, displayGamma);
+        using (Image<Gray, byte> byte1 = FloatToByte_ExactLegacy(img1))
+        using (Image<Gray, byte> byte2 = FloatToByte_ExactLegacy(img2))
+        using (Image<Gray, byte> byte3 = FloatToByte_ExactLegacy(img3))
+            return Demodulate3PhasePreview_Byte(byte1, byte2, byte3, displayEV, displayGamma);
     }
 
     // Preview amplitude: sqrt((2a-b-c)^2 + 3(b-c)^2) / 2, mapped through the display LUT.
@@ -1712,6 +1715,7 @@ public class StructuredIlluminator
                         if (!p.EnableLockInDcNormalization)
                             return phase;
 
+                        using (phase)
                         using (Image<Gray, float> dc = wide.Clone())
                         {
                             // The baseline is blurred so that the ratio follows local illumination
